@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SqlClient;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+namespace Server.ServerComponent
+{
+	//硬件设备缓冲
+	//key 终端设备的地址, value 数据表中的id
+	class DeviceInfoManager
+	{
+		Socket Server;
+		public Dictionary<string, UInt16> Table { get; private set; }
+		/// <summary>
+		/// 缓冲数据来源于数据库，不做跨线程同步
+		/// </summary>
+		public Dictionary<UInt16, string> temp { get; private set; }
+		private string IP = "127.0.0.1";
+		bool Flag = true;
+		public DeviceInfoManager()
+		{
+			Table = new Dictionary<string, ushort>();
+			temp = new Dictionary<ushort, string>();
+		}
+		public void Initialize()
+		{
+			LoadTable();
+			Server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+			Server.Bind(new IPEndPoint(IPAddress.Parse(IP), 9002));
+		}
+        /// <summary>
+        /// 监听Web端对数据库的操作，当受到操作指令时，同步软件设备状态数据
+        /// </summary>
+        public void Update()
+		{
+			byte[] data = new byte[6];
+			Flag = true;
+			while (Flag)
+			{
+				if(Server == null)
+				{
+					Server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+					Server.Bind(new IPEndPoint(IPAddress.Parse(IP), 9002));
+				}
+				Server.Listen(1);
+				Socket client = Server.Accept();
+				while (client != null && client.Connected)
+				{
+					try
+					{
+						Console.WriteLine("Updating....");
+						int len = client.Receive(data, data.Length, SocketFlags.None);
+						if (len == data.Length)
+						{
+							string flag = Encoding.Default.GetString(data);
+							if (flag.Equals("UPDATE"))//同步信息
+							{
+								LoadTable();
+							}
+						}
+						if (len == 0)
+						{
+							throw new Exception("DeviceManager disconnected");
+						}
+						Console.WriteLine("Update done");
+					}
+					catch (Exception e)
+					{
+						Console.WriteLine(e.Message);
+						Server.Dispose();
+						Server = null;
+						break;
+					}
+				}
+			}
+
+		}
+		public void LoadTable()
+		{
+			String connStr = "Data Source=127.0.0.1;Initial Catalog=DeviceInfo;User Id=sa;Password=<password>";
+			SqlConnection connection = new SqlConnection(connStr);
+			connection.Open();
+			SqlDataAdapter msda = new SqlDataAdapter(new SqlCommand("select * from Info", connection));
+			DataSet set = new DataSet();
+			msda.Fill(set);
+			DataTable tableResult = set.Tables[0];
+			Table.Clear();
+			foreach (DataRow dr in tableResult.Rows)
+			{
+				Table.Add(dr.ItemArray[1].ToString(), (UInt16)((int)dr.ItemArray[0]));
+			}
+			connection.Close();
+			connection.Dispose();
+		}
+		public UInt16 GetIdByName(string name)
+		{
+			return Table[name];
+		}
+		public string GetNameById(UInt16 id)
+		{
+			return "";
+		}
+		public string GetTable()
+		{
+			string data = "";
+			foreach (KeyValuePair<string, UInt16> info in Table)
+			{
+				if (temp.ContainsKey(info.Value))
+				{
+					temp[info.Value] += ":" + info.Key;
+				}
+				else
+				{
+					temp.Add(info.Value, info.Key);
+				}
+			}
+			//整合
+			foreach (KeyValuePair<UInt16, string> info in temp)
+			{
+				data += info.Key + ":" + info.Value + ";";
+			}
+			temp.Clear();
+			return data;
+		}
+		public void Dispose()
+		{
+			Flag = false;
+			if (Server != null)
+			{
+				if (Server.Connected)
+				{
+					Server.Disconnect(false);
+				}
+				Server.Dispose();
+			}
+		}
+	}
+}
