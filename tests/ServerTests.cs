@@ -36,12 +36,17 @@ namespace Server.Tests
 			process.BeginErrorReadLine();
 			return process;
 		}
+		SqliteConnection Open()
+		{
+			var connection = new SqliteConnection("Data Source=" + Db + ";Pooling=False");
+			connection.Open();
+			return connection;
+		}
 		//扮演Web端，直接操作数据库文件
 		public void Execute(string sql, params object[] values)
 		{
-			using (var connection = new SqliteConnection("Data Source=" + Db + ";Pooling=False"))
+			using (SqliteConnection connection = Open())
 			{
-				connection.Open();
 				var command = new SqliteCommand(sql, connection);
 				for (int i = 0; i < values.Length; i++)
 				{
@@ -53,9 +58,8 @@ namespace Server.Tests
 		public List<string> Names()
 		{
 			var names = new List<string>();
-			using (var connection = new SqliteConnection("Data Source=" + Db + ";Pooling=False"))
+			using (SqliteConnection connection = Open())
 			{
-				connection.Open();
 				var reader = new SqliteCommand("select name from Info", connection).ExecuteReader();
 				while (reader.Read())
 				{
