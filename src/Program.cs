@@ -96,6 +96,7 @@ namespace Server
 						catch(Exception e)
 						{
 							Console.WriteLine(e.Message);
+							client.Dispose();
 							server.Dispose();
 							break;
 						}
@@ -144,8 +145,16 @@ namespace Server
                                 buffer[1] = msg[0];//软件设备状态
                                 buffer[2] = msg[3];//终端设备状态
                                 buffer[3] = msg[4];//终端设备状态
-                                user.Send(buffer, 4);
-								Console.WriteLine("数据已发送给客户端，长度为" + buffer[0].ToString());
+								//用户掉线由用户服务重新初始化，网关连接保持
+								try
+								{
+									user.Send(buffer, 4);
+									Console.WriteLine("数据已发送给客户端，长度为" + buffer[0].ToString());
+								}
+								catch (Exception e)
+								{
+									Console.WriteLine(e.Message);
+								}
 							}
 						});
 					}
@@ -194,16 +203,24 @@ namespace Server
 								//反映到ui上的是终端设备的开关状态
 								if (msg[1] == 0xff)
 								{
-									string deviceName = Encoding.UTF8.GetString(msg, 4, msg[0] - 4);
-                                    ushort id = manager.GetIdByName(deviceName);
+									//未知设备名或网关发送失败只放弃本次请求
+									try
+									{
+										string deviceName = Encoding.UTF8.GetString(msg, 4, msg[0] - 4);
+										ushort id = manager.GetIdByName(deviceName);
 
-                                    buffer[0] = 0xff;//ptype
-                                    buffer[1] = msg[2];//软件设备 id
-                                    buffer[2] = (byte)(id >> 8);
-									buffer[3] = (byte)(id);
-									buffer[4] = 0;
-									gateway.Send(buffer, 5);
-									Console.WriteLine("请求已发送给网关");
+										buffer[0] = 0xff;//ptype
+										buffer[1] = msg[2];//软件设备 id
+										buffer[2] = (byte)(id >> 8);
+										buffer[3] = (byte)(id);
+										buffer[4] = 0;
+										gateway.Send(buffer, 5);
+										Console.WriteLine("请求已发送给网关");
+									}
+									catch (Exception e)
+									{
+										Console.WriteLine(e.Message);
+									}
 								}
                                 else
 								{

@@ -182,6 +182,30 @@ namespace Server.Tests
 			});
 		}
 
+		//用户刚断开时网关发来的数据不应使网关断开；两者相差极短，多试几次
+		[Fact]
+		public void GatewayStaysWhenUserDrops()
+		{
+			using (Socket gateway = ServerFixture.Connect(9000))
+			{
+				for (int i = 0; i < 30; i++)
+				{
+					using (Socket user = ServerFixture.Connect(9001))
+					{
+						Thread.Sleep(50);
+						user.LingerState = new LingerOption(true, 0);
+						gateway.Send(new byte[] { 1, 2, 3, 4, 5 });
+					}
+				}
+				using (Socket user = ServerFixture.Connect(9001))
+				{
+					Thread.Sleep(300);
+					gateway.Send(new byte[] { 1, 2, 3, 4, 5 });
+					Assert.Equal(new byte[] { 4, 1, 4, 5 }, ServerFixture.Read(user, 4));
+				}
+			}
+		}
+
 		[Fact]
 		public void UserToGateway()
 		{

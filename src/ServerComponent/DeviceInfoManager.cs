@@ -69,6 +69,7 @@ namespace Server.ServerComponent
 					catch (Exception e)
 					{
 						Console.WriteLine(e.Message);
+						client.Dispose();
 						Server.Dispose();
 						Server = null;
 						break;
@@ -80,17 +81,19 @@ namespace Server.ServerComponent
 		public void LoadTable()
 		{
 			String connStr = "Data Source=127.0.0.1;Initial Catalog=DeviceInfo;User Id=sa;Password=<password>";
-			SqlConnection connection = new SqlConnection(connStr);
+			using SqlConnection connection = new SqlConnection(connStr);
 			connection.Open();
 			SqlDataAdapter msda = new SqlDataAdapter(new SqlCommand("select * from Info", connection));
 			DataSet set = new DataSet();
 			msda.Fill(set);
 			DataTable tableResult = set.Tables[0];
-			Table.Clear();
+			//整表替换，读取方不会看到清空或填充一半的表
+			Dictionary<string, UInt16> table = new Dictionary<string, UInt16>();
 			foreach (DataRow dr in tableResult.Rows)
 			{
-				Table.Add(dr.ItemArray[1].ToString(), (UInt16)((int)dr.ItemArray[0]));
+				table.Add(dr.ItemArray[1].ToString(), (UInt16)((int)dr.ItemArray[0]));
 			}
+			Table = table;
 			connection.Close();
 			connection.Dispose();
 		}
