@@ -18,7 +18,7 @@ namespace Server.ServerComponent
 		/// </summary>
 		public Dictionary<UInt16, string> temp { get; private set; }
 		private string IP = "127.0.0.1";
-		bool Flag = true;
+		bool Running = true;
 		public DeviceInfoManager()
 		{
 			Table = new Dictionary<string, ushort>();
@@ -36,8 +36,8 @@ namespace Server.ServerComponent
         public void Update()
 		{
 			byte[] data = new byte[6];
-			Flag = true;
-			while (Flag)
+			Running = true;
+			while (Running)
 			{
 				if(Server == null)
 				{
@@ -54,8 +54,8 @@ namespace Server.ServerComponent
 						int len = client.Receive(data, data.Length, SocketFlags.None);
 						if (len == data.Length)
 						{
-							string flag = Encoding.Default.GetString(data);
-							if (flag.Equals("UPDATE"))//同步信息
+							string command = Encoding.Default.GetString(data);
+							if (command.Equals("UPDATE"))//同步信息
 							{
 								LoadTable();
 							}
@@ -83,9 +83,9 @@ namespace Server.ServerComponent
 			String connStr = "Data Source=127.0.0.1;Initial Catalog=DeviceInfo;User Id=sa;Password=<password>";
 			using SqlConnection connection = new SqlConnection(connStr);
 			connection.Open();
-			SqlDataAdapter msda = new SqlDataAdapter(new SqlCommand("select * from Info", connection));
+			SqlDataAdapter adapter = new SqlDataAdapter(new SqlCommand("select * from Info", connection));
 			DataSet set = new DataSet();
-			msda.Fill(set);
+			adapter.Fill(set);
 			DataTable tableResult = set.Tables[0];
 			//整表替换，读取方不会看到清空或填充一半的表
 			Dictionary<string, UInt16> table = new Dictionary<string, UInt16>();
@@ -129,7 +129,7 @@ namespace Server.ServerComponent
 		}
 		public void Dispose()
 		{
-			Flag = false;
+			Running = false;
 			if (Server != null)
 			{
 				if (Server.Connected)
