@@ -20,9 +20,7 @@ namespace Server
             (new System.Threading.Thread(UserService)).Start();
             (new System.Threading.Thread(DeviceManageService)).Start();
 
-			/// <summary>
-			/// 监听端口
-			/// </summary>
+			//监听端口
             (new System.Threading.Thread(delegate ()
             {
                 byte[] reqMask = new byte[6];
