@@ -23,7 +23,7 @@ namespace Server
 			//监听端口
             (new System.Threading.Thread(delegate ()
             {
-                byte[] reqMask = new byte[6];
+                byte[] reqBytes = new byte[6];
                 byte[] data = new byte[256];
 
 				while (true)
@@ -38,16 +38,16 @@ namespace Server
 					{
 						try
 						{
-							int len = client.Receive(reqMask, reqMask.Length, SocketFlags.None);
+							int len = client.Receive(reqBytes, reqBytes.Length, SocketFlags.None);
 							if (len == 0)
 							{
 								client.Dispose();
 								throw new Exception("客户端请求断开连接");
 							}
 
-							else if (len == reqMask.Length)
+							else if (len == reqBytes.Length)
 							{
-								string req = Encoding.Default.GetString(reqMask);
+								string req = Encoding.Default.GetString(reqBytes);
 								UInt16 count = manager == null ? (UInt16)0 : (UInt16)manager.Table.Count;
 								//客户端或上线时发送 REQCNT
 								if (req.Equals("REQCNT"))
